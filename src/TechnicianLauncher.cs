@@ -14,7 +14,8 @@ using System.Windows.Forms;
 namespace WelmeVo {
 	public class TechnicianLauncher : Form {
 		private const string AppName = "WelmeVo";
-		private const string PublicUrl = "https://remote.zaldeno.example";
+		// WELMEVO_SERVER_URL points every server call at another address, such as a server on this machine.
+		internal static readonly string PublicUrl = Environment.GetEnvironmentVariable("WELMEVO_SERVER_URL") ?? "https://remote.zaldeno.example";
 		private const string CreatorCredit = "Created by Milelor Computer Technologies 1v8";
 		private const string SessionStoreName = "technician";
 		private static readonly Color ThemeBackground = Color.FromArgb(246, 248, 246);
@@ -238,7 +239,7 @@ namespace WelmeVo {
 			nav.Controls.Add(navLayout);
 			remoteNavButton = NewNavButton("Remote Control");
 			remoteNavButton.Click += delegate(object sender, EventArgs e) { ShowRemotePage(); };
-			contactsNavButton = NewNavButton("Computers & Contacts");
+			contactsNavButton = NewNavButton("Computers && Contacts");
 			contactsNavButton.Click += delegate(object sender, EventArgs e) { ShowContactsPage(); };
 			loginNavButton = NewNavButton("Client Login");
 			loginNavButton.Click += delegate(object sender, EventArgs e) { ShowLoginPage(); };
@@ -428,7 +429,7 @@ namespace WelmeVo {
 			TableLayoutPanel grid = NewPageGrid(2);
 			contentPanel.Controls.Add(grid);
 
-			Panel listCard = NewCard("Computers & Contacts");
+			Panel listCard = NewCard("Computers && Contacts");
 			TableLayoutPanel listLayout = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 3, ColumnCount = 1 };
 			listLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
 			listLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
@@ -1065,8 +1066,13 @@ namespace WelmeVo {
 			return Convert.ToString(source[key]);
 		}
 
-		private void OpenUrl(string url) {
-			Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+		internal static void OpenUrl(string url) {
+			try {
+				Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+			} catch (System.ComponentModel.Win32Exception) {
+				// Mono on Linux does not always hand an address or document to the desktop's opener.
+				Process.Start("xdg-open", "\"" + url + "\"");
+			}
 		}
 
 		private void TryUseAppIcon() {
