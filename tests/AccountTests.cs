@@ -41,7 +41,7 @@ namespace WelmeVo.Tests {
 				string store = Path.Combine(app.ConfigHome, "WelmeVo", "technician.session");
 				Assert.True(File.Exists(store));
 
-				app.Ui(() => typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(app.Field<Label>("userLabel"), new object[] { System.EventArgs.Empty }));
+				app.Raise(app.Field<Label>("userLabel"), "OnClick", System.EventArgs.Empty);
 				ToolStripMenuItem signOut = app.Ui(() => OpenMenuItem("Sign out"));
 				app.Ui(() => signOut.PerformClick());
 				app.WaitFor(() => app.Status == "Signed out.", "sign-out");

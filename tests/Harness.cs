@@ -115,6 +115,11 @@ namespace WelmeVo.Tests {
 			Ui(() => button.PerformClick());
 		}
 
+		/// <summary>Raises a control's event as a mouse or key would, such as "OnMouseClick".</summary>
+		public void Raise(Control control, string handler, EventArgs args) {
+			Ui(() => typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { args }));
+		}
+
 		public void WaitFor(Func<bool> condition, string what) {
 			DateTime end = DateTime.Now.AddSeconds(20);
 			while (!Ui(condition)) {
