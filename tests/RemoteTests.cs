@@ -10,7 +10,7 @@ namespace WelmeVo.Tests {
 			using (Launcher app = new Launcher()) {
 				app.SignInLicensed();
 				app.Click("Remote Control");
-				RemoteSessionWindow refused = Connect(app, "wrong");
+				Connect(app, "wrong");
 				app.WaitFor(() => app.Find<Label>("Could not connect: Wrong password.") != null, "the refusal");
 
 				RemoteSessionWindow window = Connect(app, "4711");
