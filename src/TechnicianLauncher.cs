@@ -265,7 +265,11 @@ namespace WelmeVo {
 				// be read.
 				using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ActsLogo")) {
 					if (stream != null) {
-						return new Bitmap(stream);
+						// GDI+ may read a bitmap's stream for as long as the bitmap lives, so a copy
+						// that does not need the stream is returned.
+						using (Bitmap source = new Bitmap(stream)) {
+							return new Bitmap(source);
+						}
 					}
 				}
 			} catch {
@@ -291,6 +295,8 @@ namespace WelmeVo {
 				return;
 			}
 			ContextMenuStrip menu = new ContextMenuStrip { ShowImageMargin = false, Font = new Font("Segoe UI", 9f) };
+			// A new menu is built on each click, so each one is released once it has closed.
+			menu.Closed += delegate(object sender, ToolStripDropDownClosedEventArgs e) { BeginInvoke(new Action(menu.Dispose)); };
 			if (currentUser == null) {
 				ToolStripMenuItem login = new ToolStripMenuItem("Sign in");
 				login.Click += delegate(object sender, EventArgs e) { menu.Close(); ShowLoginPage(); };
@@ -336,7 +342,7 @@ namespace WelmeVo {
 				return;
 			}
 			SelectNav(loginNavButton);
-			contentPanel.Controls.Clear();
+			ClearContent();
 			TableLayoutPanel grid = NewPageGrid(2);
 			contentPanel.Controls.Add(grid);
 
@@ -372,7 +378,7 @@ namespace WelmeVo {
 
 		private void ShowRemotePage() {
 			SelectNav(remoteNavButton);
-			contentPanel.Controls.Clear();
+			ClearContent();
 			TableLayoutPanel grid = NewPageGrid(2);
 			contentPanel.Controls.Add(grid);
 
@@ -425,7 +431,7 @@ namespace WelmeVo {
 
 		private void ShowContactsPage() {
 			SelectNav(contactsNavButton);
-			contentPanel.Controls.Clear();
+			ClearContent();
 			TableLayoutPanel grid = NewPageGrid(2);
 			contentPanel.Controls.Add(grid);
 
@@ -514,7 +520,7 @@ namespace WelmeVo {
 
 		private void ShowUpdatesPage() {
 			SelectNav(updatesNavButton);
-			contentPanel.Controls.Clear();
+			ClearContent();
 			TableLayoutPanel grid = NewPageGrid(1);
 			contentPanel.Controls.Add(grid);
 
@@ -955,6 +961,21 @@ namespace WelmeVo {
 				return "Not signed in." + Environment.NewLine + "Client accounts must be licensed on the server before support connections are available.";
 			}
 			return TextValue(currentUser, "name", "") + Environment.NewLine + TextValue(currentUser, "email", "") + Environment.NewLine + TextValue(currentUser, "companyName", "") + Environment.NewLine + (IsLicensed() ? "Licensed" : "Waiting for license assignment");
+		}
+
+		/// <summary>
+		/// Disposes the shown page. The connect boxes that the Remote page reuses are taken out
+		/// first, so they outlive it.
+		/// </summary>
+		private void ClearContent() {
+			foreach (Control reused in new Control[] { partnerIdBox, passwordBox, nameBox }) {
+				if (reused != null && reused.Parent != null) {
+					reused.Parent.Controls.Remove(reused);
+				}
+			}
+			while (contentPanel.Controls.Count > 0) {
+				contentPanel.Controls[0].Dispose();
+			}
 		}
 
 		private TableLayoutPanel NewPageGrid(int columns) {

@@ -43,8 +43,10 @@ namespace WelmeVo.Tests {
 
 				app.Raise(app.Field<Label>("userLabel"), "OnClick", System.EventArgs.Empty);
 				ToolStripMenuItem signOut = app.Ui(() => OpenMenuItem("Sign out"));
+				ToolStrip menu = app.Ui(() => signOut.Owner);
 				app.Ui(() => signOut.PerformClick());
 				app.WaitFor(() => app.Status == "Signed out.", "sign-out");
+				app.WaitFor(() => menu.IsDisposed, "the closed menu to be released");
 				Assert.False(File.Exists(store));
 				Assert.NotNull(app.Find<Label>("Client Login"));
 				Assert.Equal("Not signed in", app.Field<Label>("licenseLabel").Text);

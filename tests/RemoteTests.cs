@@ -38,6 +38,12 @@ namespace WelmeVo.Tests {
 				app.Ui(() => app.Field<Button>("quickConnectButton").PerformClick());
 				Assert.NotNull(app.Find<Label>("Control Remote Computer"));
 				Assert.Equal("222-333-444", app.Ui(() => app.Field<TextBox>("partnerIdBox").Text));
+
+				Button download = app.Find<Button>("Download Client");
+				app.Click("Computers && Contacts");
+				Assert.True(app.Ui(() => download.IsDisposed), "the page left is released");
+				app.Click("Remote Control");
+				Assert.NotNull(app.Find<TextBox>("222-333-444"));
 			}
 		}
 
